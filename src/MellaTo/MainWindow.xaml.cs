@@ -171,13 +171,13 @@ namespace MellaTo
 
             Process proc = new Process();
 
-            String portbootloader = "\"" + program + "\\BelneZaLED.bootloader.bin\"";
+            String bootloader = "\"" + program + "\\BelneZaLED.bootloader.bin\"";
             String partitions = "\"" + program + "\\BelneZaLED.partitions.bin\"";
             String boot = "\"" + program + "\\boot_app0.bin\"";
             String firmwarepath = "\"" + program + "\\BelneZaLED.bin\"";
             String spiffs = "\"" + program + "\\BelneZaLED.spiffs.bin\"";
 
-            proc.StartInfo.Arguments = "--chip esp32 --port " + port + " --baud " + baud + " --before default_reset --after hard_reset write_flash -z --flash_mode dio --flash_freq 80m --flash_size 4MB 0x1000 " + portbootloader + " 0x8000 " + partitions + " 0xe000 " + boot + " 0x10000 " + firmwarepath + " 0x00290000 " + spiffs;
+            proc.StartInfo.Arguments = "--chip esp32 --port " + port + " --baud " + baud + " --before default_reset --after hard_reset write_flash -z --flash_mode dio --flash_freq 80m --flash_size 4MB 0x1000 " + bootloader + " 0x8000 " + partitions + " 0xe000 " + boot + " 0x10000 " + firmwarepath + " 0x00290000 " + spiffs;
 
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.RedirectStandardError = true;
