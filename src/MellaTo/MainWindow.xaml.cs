@@ -33,7 +33,7 @@ namespace MellaTo
             comboBoxProgram.SelectedIndex = 0;
             foreach (string dir in dirs)
             {
-                comboBoxProgram.Items.Add((dir));
+                comboBoxProgram.Items.Add(dir);
             }
         }
 
